@@ -25,10 +25,9 @@ namespace Cyvato.Switchvox
         }
 
         /// <summary>
-        /// Static, so all instances share one counter, and each constructor reseeds it from a
-        /// random start.
+        /// Each instance counts its own command ids, from a random start that the constructor picks.
         /// </summary>
-        private static int commandID;
+        private int commandID;
         public Status status { get; private set; }
 
         private string host;
@@ -116,8 +115,8 @@ namespace Cyvato.Switchvox
         }
 
         /// <summary>
-        /// Runs on every close, including the one changeUser triggers. The same socket is reopened,
-        /// so socketOpened logs in again with the current credentials.
+        /// Runs on every close, including the one changeUser triggers. A socket to the same host is
+        /// opened again, so socketOpened logs in again with the current credentials.
         /// </summary>
         private void socketClosed(object sender, EventArgs e)
         {
@@ -128,7 +127,10 @@ namespace Cyvato.Switchvox
             {
                 // Waits five seconds before reopening. Any failure of Open is swallowed.
                 Thread.Sleep(5000);
-                try { socket.Open(); }
+                // After a host change this is the old socket, which stays closed. A closed socket
+                // keeps its last connection's local end point and unsent data, so a new one opens.
+                if (sender != socket) { return; }
+                try { createWebSocket(); }
                 catch (Exception) { }
             }
         }
