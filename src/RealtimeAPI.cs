@@ -13,8 +13,8 @@ namespace Cyvato.Switchvox
 {
     /// <summary>
     /// Keeps a WebSocket to /rtapiws, logs the extension in, subscribes to its line state and turns
-    /// line events into IncomingCall events. A closed socket is reopened after five seconds unless
-    /// a host change turned that off.
+    /// line events into IncomingCall events. A closed socket is reopened after five seconds, unless
+    /// a host change replaced it.
     /// </summary>
     public class RealtimeAPI
     {
@@ -120,6 +120,10 @@ namespace Cyvato.Switchvox
         /// </summary>
         private void socketClosed(object sender, EventArgs e)
         {
+            // After a host change this is the old socket: changeUser reported its logout, and its
+            // close may come after the new socket logged in.
+            if (sender != socket) { return; }
+
             status = Status.LoggedOut;
             notifyStatusChange(new StatusChangeEventArgs(status));
 
@@ -127,8 +131,8 @@ namespace Cyvato.Switchvox
             {
                 // Waits five seconds before reopening. Any failure of Open is swallowed.
                 Thread.Sleep(5000);
-                // After a host change this is the old socket, which stays closed. A closed socket
-                // keeps its last connection's local end point and unsent data, so a new one opens.
+                // A host change while waiting made a new socket, and this one stays closed. A closed
+                // socket keeps its last connection's local end point and unsent data, so a new one opens.
                 if (sender != socket) { return; }
                 try { createWebSocket(); }
                 catch (Exception) { }
@@ -168,12 +172,17 @@ namespace Cyvato.Switchvox
                             }
                         }
 
-                        // subscribe to user changes
-                        subscribe();
+                        // Without the account (getMyInfo raised its error) there is nothing to
+                        // subscribe to, and the status stays LoggedOut.
+                        if (serverUUID != null)
+                        {
+                            // subscribe to user changes
+                            subscribe();
 
-                        // LoggedIn is set once the subscribe request is sent, not when it is
-                        // acknowledged.
-                        status = Status.LoggedIn;
+                            // LoggedIn is set once the subscribe request is sent, not when it is
+                            // acknowledged.
+                            status = Status.LoggedIn;
+                        }
                     }
                     else
                     {
@@ -253,16 +262,16 @@ namespace Cyvato.Switchvox
         /// </summary>
         private int call(string method, string parameters)
         {
-            commandID++;
+            int id = Interlocked.Increment(ref commandID);
             string commandString = JsonConvert.SerializeObject(JObject.Parse(@"
             {
                 'jsonrpc':'2.0',
                 'method':'" + method + @"',
                 'params':" + parameters + @",
-                'id':" + commandID + @"
+                'id':" + id + @"
             }"));
             socket.Send(commandString);
-            return commandID;
+            return id;
         }
 
         private int login()
@@ -291,8 +300,8 @@ namespace Cyvato.Switchvox
         /// <summary>
         /// On the same host, closing an open socket lets the reconnect path log in with the new
         /// credentials. A new host gets a fresh socket, and the old one closes without
-        /// reconnecting. If the host is unchanged and the socket is not open, nothing reconnects
-        /// here.
+        /// reconnecting; its logout is reported here. If the host is unchanged and the socket is not
+        /// open, nothing reconnects here.
         /// </summary>
         public void changeUser(string host, string extension, string password)
         {
@@ -308,7 +317,12 @@ namespace Cyvato.Switchvox
 
             if (socket != null && socket.State == WebSocketState.Open)
             {
-                if (hostChanged) { reconnectSocketOnClose = false; }
+                if (hostChanged)
+                {
+                    reconnectSocketOnClose = false;
+                    status = Status.LoggedOut;
+                    notifyStatusChange(new StatusChangeEventArgs(status));
+                }
                 socket.Close();
             }
 
